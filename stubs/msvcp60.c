@@ -1,5 +1,7 @@
 /* Stand-in for msvcp60.dll on Linux: the C++ library entries that Module calls. A C++ throw is
- * raised into the managed caller through Mono's embedding API, which the runtime exports. */
+ * raised into the managed caller through Mono's embedding API, which the runtime exports. A
+ * P/Invoke runs in Mono's GC-safe state, so the runtime is entered (GC-unsafe) before the
+ * exception is made; the unwinding into managed code leaves that state as it is. */
 #include <ctype.h>
 #include <stdlib.h>
 
@@ -8,10 +10,13 @@ typedef struct { unsigned long handle; unsigned page; const short *table; int de
 void *mono_get_exception_argument_out_of_range(const char *name);
 void *mono_get_exception_io(const char *message);
 void mono_raise_exception(void *exception);
+void *mono_threads_enter_gc_unsafe_region_unbalanced(void **stackdata);
 
 /* basic_string's out-of-range throw, reached as ArgumentOutOfRangeException. */
 __attribute__((thiscall)) void msvcp60_string_out_of_range(void *string)
 {
+    void *stackdata;
+    mono_threads_enter_gc_unsafe_region_unbalanced(&stackdata);
     mono_raise_exception(mono_get_exception_argument_out_of_range("_Off"));
 }
 
@@ -22,10 +27,13 @@ void msvcp60_ios_clear(char *ios, int state, unsigned char reraise)
     state &= 0x17;
     *(int *)(ios + 4) = state;
     int raised = state & *(int *)(ios + 8);
-    if (raised)
+    if (raised) {
+        void *stackdata;
+        mono_threads_enter_gc_unsafe_region_unbalanced(&stackdata);
         mono_raise_exception(mono_get_exception_io(raised & 4 ? "ios_base::badbit set"
                                                    : raised & 2 ? "ios_base::failbit set"
                                                                 : "ios_base::eofbit set"));
+    }
 }
 
 /* The "C" locale's classification table, a copy the caller owns (delete flag set). MSVC masks:

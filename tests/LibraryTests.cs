@@ -90,9 +90,11 @@ public unsafe class LibraryTests {
         Assert.Equal((IntPtr)from, (IntPtr)mid1);
     }
 
-    /// <summary>An ifstream as its constructor leaves it: the file bound to the filebuf at 8,
-    /// which basic_ios (at 104) holds as its stream buffer.</summary>
-    private static byte* OpenStream(string path) {
+    /// <summary>An ifstream on a file holding the bytes, as its constructor leaves it: the file
+    /// bound to the filebuf at 8, which basic_ios (at 104) holds as its stream buffer.</summary>
+    private static byte* OpenStream(params byte[] content) {
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, content);
         byte* stream = (byte*)Marshal.AllocHGlobal(156);
         for (int i = 0; i < 156; i++) {
             stream[i] = 0;
@@ -104,9 +106,7 @@ public unsafe class LibraryTests {
 
     [Fact]
     public void FileStreamsReadLittleEndianFieldsToTheEnd() {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, new byte[] { 1, 2, 3, 4, 5 });
-        byte* stream = OpenStream(path);
+        byte* stream = OpenStream(1, 2, 3, 4, 5);
         std.bt* filebuf = (std.bt*)(stream + 8);
         Assert.Equal(0x04030201u, Module.ReadUInt32(null, (std.bn*)stream));
         Assert.Equal(5, Module.te((std.bm*)stream));
@@ -120,9 +120,7 @@ public unsafe class LibraryTests {
 
     [Fact]
     public void FileBuffersFollowTheModesTheyAreGiven() {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, new byte[] { 0, 0, 1, 0, 9 });
-        byte* stream = OpenStream(path);
+        byte* stream = OpenStream(0, 0, 1, 0, 9);
         std.bt* filebuf = (std.bt*)(stream + 8);
         // Unbuffered, each byte is read alone; a buffer of size 0 is refused.
         Assert.True(Module.FilebufSetbuf(filebuf, null, 0) == filebuf);

@@ -203,7 +203,7 @@ internal partial class Module {
     [DllImport("msvcp60.dll", CallingConvention = ThisCall, EntryPoint = "??1exception@std@@UAE@XZ")]
     public static unsafe extern void ExceptionDestroy(exception* p0);
 
-    [DllImport("msvcp60.dll", CallingConvention = ThisCall, EntryPoint = "??1?$basic_string@DU?$char_traits@D@std@@V?$allocator@D@2@@std@@QAE@XZ")]
+    [DllImport("msvcp60.dll", CallingConvention = ThisCall, EntryPoint = "?_Xran@_String_base@std@@QBEXXZ")]
     public static unsafe extern void StringOutOfRange(std._String_base* p0);
 
     [DllImport("kernel32.dll")]
@@ -267,7 +267,7 @@ internal partial class Module {
     [DllImport("msvcrt.dll", CallingConvention = Cdecl)]
     public static unsafe extern int _stat(sbyte* p0, _stat* p1);
 
-    [DllImport("msvcp60.dll", EntryPoint = "?_Init@ios_base@std@@IAEX_N@Z")]
+    [DllImport("msvcp60.dll", CallingConvention = ThisCall, EntryPoint = "?clear@ios_base@std@@QAEXH_N@Z")]
     public static unsafe extern void IosClear(std.ios_base* p0, int p1, [MarshalAs(U1)] bool p2);
 
     [DllImport("KERNEL32.DLL")]

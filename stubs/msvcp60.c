@@ -22,7 +22,7 @@ __attribute__((thiscall)) void msvcp60_string_out_of_range(void *string)
 
 /* ios_base::clear: keeps the state bits (eof 1, fail 2, bad 4, hard fail 0x10), then raises an
  * IOException when the state meets the exception mask at 8. */
-void msvcp60_ios_clear(char *ios, int state, unsigned char reraise)
+__attribute__((thiscall)) void msvcp60_ios_clear(char *ios, int state, unsigned char reraise)
 {
     state &= 0x17;
     *(int *)(ios + 4) = state;

@@ -120,6 +120,13 @@ static struct value **find_value(struct key *key, const char *name)
     return v;
 }
 
+static void free_value(struct value *value)
+{
+    free(value->name);
+    free(value->data);
+    free(value);
+}
+
 long RegSetValueExA(void *handle, const char *name, unsigned reserved, unsigned type, const uint8_t *data,
                     unsigned size)
 {
@@ -151,9 +158,7 @@ long RegDeleteValueA(void *handle, const char *name)
     if (slot && *slot) {
         struct value *gone = *slot;
         *slot = gone->next;
-        free(gone->name);
-        free(gone->data);
-        free(gone);
+        free_value(gone);
         error = 0;
     }
     pthread_mutex_unlock(&registry_lock);
@@ -180,9 +185,7 @@ long RegDeleteKeyA(void *parent, const char *path)
         while (key->values) {
             struct value *gone = key->values;
             key->values = gone->next;
-            free(gone->name);
-            free(gone->data);
-            free(gone);
+            free_value(gone);
         }
         free(key->name);
         free(key);

@@ -31,15 +31,15 @@ internal static class Example {
         } else {
             // An ifstream: istream part at 0, filebuf at 8, basic_ios at 104 with its buffer at 40.
             byte* stream = stackalloc byte[156];
-            Module.FilebufInit((std.bt*)(stream + 8), file, 1);
+            Module.FilebufInit((std.basic_filebuf*)(stream + 8), file, 1);
             *(byte**)(stream + 104 + 40) = stream + 8;
-            uint header = Module.ReadUInt32((CIconExtractor*)extractor, (std.bn*)stream);
-            uint next = Module.ReadUInt32((CIconExtractor*)extractor, (std.bn*)stream);
+            uint header = Module.ReadUInt32((CIconExtractor*)extractor, (std.basic_ifstream*)stream);
+            uint next = Module.ReadUInt32((CIconExtractor*)extractor, (std.basic_ifstream*)stream);
             Console.WriteLine("icon header: 0x{0:X8} (reserved {1}, type {2}), images {3}, first {4}x{5}", header, header & 0xFFFF, header >> 16, next & 0xFFFF, (next >> 16) & 0xFF, next >> 24);
-            Module.FileStreamDestroyBase((std.bn*)stream);
+            Module.FileStreamDestroyBase((std.basic_ifstream*)stream);
         }
 
-        Console.WriteLine("release: {0}, module lock count {1}", Module.ObjectRelease((ATL.k*)extractor), Module.GetLockCount((ATL.CAtlModule*)module));
+        Console.WriteLine("release: {0}, module lock count {1}", Module.ObjectRelease((ATL.CComObject*)extractor), Module.GetLockCount((ATL.CAtlModule*)module));
         Console.WriteLine("unregister: 0x{0:X8}", Module.UpdateRegistryFromResourceS(module, 101u, 0, (ATL._ATL_REGMAP_ENTRY*)map));
         return status;
     }

@@ -8,7 +8,7 @@ internal partial class Module {
     /// <summary>
     /// The one module object of the process, made as the server is loaded.
     /// </summary>
-    public static readonly unsafe ATL.af* _Module = (ATL.af*)ModuleConstruct((ATL.CAtlModule*)@new(40u));
+    public static readonly unsafe ATL.CAtlModuleT* _Module = (ATL.CAtlModuleT*)ModuleConstruct((ATL.CAtlModule*)@new(40u));
 
     /// <summary>
     /// What the icon extractor answers to QueryInterface; the aggregated object answers only the
@@ -43,7 +43,7 @@ internal partial class Module {
     /// </summary>
     public static unsafe int ly(void* pv, _GUID* riid, void** ppv) {
         *ppv = null;
-        ATL.k* obj = (ATL.k*)NewObject(272u);
+        ATL.CComObject* obj = (ATL.CComObject*)NewObject(272u);
         if (obj == null) {
             return -2147024882;
         }
@@ -64,7 +64,7 @@ internal partial class Module {
     /// </summary>
     public static unsafe int lz(void* pv, _GUID* riid, void** ppv) {
         *ppv = null;
-        ATL.l* obj = (ATL.l*)NewObject(280u);
+        ATL.CComAggObject* obj = (ATL.CComAggObject*)NewObject(280u);
         if (obj == null) {
             return -2147024882;
         }
@@ -107,15 +107,15 @@ internal partial class Module {
     /// <summary>
     /// The extractor holds nothing outside its own block, so its teardown only unlocks the module.
     /// </summary>
-    public static unsafe void mg(ATL.k* obj) {
+    public static unsafe void mg(ATL.CComObject* obj) {
         ModuleUnlock((ATL.CAtlModule*)_Module);
     }
 
-    public static unsafe void ml(ATL.l* obj) {
+    public static unsafe void ml(ATL.CComAggObject* obj) {
         ModuleUnlock((ATL.CAtlModule*)_Module);
     }
 
-    public static unsafe void oh(ATL.af* module) {
+    public static unsafe void oh(ATL.CAtlModuleT* module) {
         if (*(int*)((byte*)module + 4) != 0) {
             DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)module + 16));
             *(int*)((byte*)module + 4) = 0;

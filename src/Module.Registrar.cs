@@ -36,7 +36,7 @@ internal partial class Module {
             stream.Read(script, 0, (int)stream.Length);
         }
         ATL.CRegObject registrar = default;
-        ATL.am* map = (ATL.am*)((byte*)&registrar + 4);
+        ATL.CSimpleMap* map = (ATL.CSimpleMap*)((byte*)&registrar + 4);
         ATL.CRegParser.CParseBuffer expanded = default;
         try {
             fixed (char* key = "MODULE", path = typeof(Module).Assembly.Location) {
@@ -67,11 +67,11 @@ internal partial class Module {
             free((*(void***)vector)[i]);
             free((*(void***)((byte*)vector + 4))[i]);
         }
-        MapRemoveAll((ATL.am*)vector);
+        MapRemoveAll((ATL.CSimpleMap*)vector);
         return 0;
     }
 
-    public static unsafe void pf(ATL.am* map, int nIndex, sbyte** key, ushort** val) {
+    public static unsafe void pf(ATL.CSimpleMap* map, int nIndex, sbyte** key, ushort** val) {
         (*(sbyte***)map)[nIndex] = *key;
         (*(ushort***)((byte*)map + 4))[nIndex] = *val;
     }
@@ -79,7 +79,7 @@ internal partial class Module {
     /// <summary>
     /// Adds copies of a key (made narrow) and its value to the map, which frees them in ox.
     /// </summary>
-    private static unsafe void RegistryAddReplacement(ATL.am* map, ushort* key, ushort* value, bool escapeQuotes) {
+    private static unsafe void RegistryAddReplacement(ATL.CSimpleMap* map, ushort* key, ushort* value, bool escapeQuotes) {
         int keyLength = new string((char*)key).Length;
         int valueLength = new string((char*)value).Length;
         sbyte* keyCopy = (sbyte*)malloc((uint)keyLength * 2u + 1u);
@@ -101,7 +101,7 @@ internal partial class Module {
     /// Copies the script into the parse buffer with each %name% replaced by its value from the
     /// map (names compare without case); %% stands for one %.
     /// </summary>
-    private static unsafe int RegistryExpand(sbyte* script, ATL.am* map, ATL.CRegParser.CParseBuffer* buffer) {
+    private static unsafe int RegistryExpand(sbyte* script, ATL.CSimpleMap* map, ATL.CRegParser.CParseBuffer* buffer) {
         ParseBufferAdd(buffer, script, 0);
         for (sbyte* current = script; *current != 0; current++) {
             if (*current != '%') {
@@ -129,7 +129,7 @@ internal partial class Module {
                     return DISP_E_EXCEPTION;
                 }
                 int length = new string((char*)value).Length;
-                ATL.az narrow;
+                ATL.CTempCharBuffer narrow;
                 sbyte* text = TempCharBufferAllocate(&narrow, (uint)length * 2u + 1u);
                 AtlW2AHelper(text, value, length * 2 + 1, 0u);
                 ParseBufferAdd(buffer, text, (int)strlen(text));
@@ -160,7 +160,7 @@ internal partial class Module {
     /// Each root key of the script (HKCR, HKCU, HKLM, HKU or their long names) with its block.
     /// </summary>
     private static unsafe int RegistryParse(sbyte* text, int bRegister, uint size) {
-        ATL.az tokenBuffer;
+        ATL.CTempCharBuffer tokenBuffer;
         sbyte* token = TempCharBufferAllocate(&tokenBuffer, size);
         try {
             int hr = 0;
@@ -189,7 +189,7 @@ internal partial class Module {
     /// a key that is not there (a null parent) the block is only read.
     /// </summary>
     private static unsafe int RegistryKeys(sbyte** cursor, sbyte* token, uint size, HKEY__* parent, int bRegister) {
-        ATL.az nameBuffer;
+        ATL.CTempCharBuffer nameBuffer;
         sbyte* name = TempCharBufferAllocate(&nameBuffer, size);
         try {
             int hr = 0;

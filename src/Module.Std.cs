@@ -22,7 +22,7 @@ internal partial class Module {
     /// Assigns _Count characters of _Right from _Off. An offset past _Right's size is out of
     /// range; the count is clipped to what is left.
     /// </summary>
-    public static unsafe std.g* lo(std.g* str, std.g* _Right, uint _Off, uint _Count) {
+    public static unsafe std.basic_string* lo(std.basic_string* str, std.basic_string* _Right, uint _Off, uint _Count) {
         uint size = (uint)*(int*)((byte*)_Right + 20);
         if (size < _Off) {
             StringOutOfRange((std._String_base*)str);
@@ -36,7 +36,7 @@ internal partial class Module {
     /// <summary>
     /// The old heap block is freed only after the copy, so _Ptr may point into the string itself.
     /// </summary>
-    public static unsafe std.g* lo(std.g* str, sbyte* _Ptr, uint _Count) {
+    public static unsafe std.basic_string* lo(std.basic_string* str, sbyte* _Ptr, uint _Count) {
         void* oldBlock = StringGrow(str, _Count);
         sbyte* data = StringData(str);
         memmove(data, _Ptr, _Count);
@@ -48,7 +48,7 @@ internal partial class Module {
         return str;
     }
 
-    public static unsafe std.g* lo(std.g* str, uint _Count, sbyte _Ch) {
+    public static unsafe std.basic_string* lo(std.basic_string* str, uint _Count, sbyte _Ch) {
         void* oldBlock = StringGrow(str, _Count);
         if (oldBlock != null) {
             delete(oldBlock);
@@ -67,7 +67,7 @@ internal partial class Module {
     /// below 16); beyond it a heap block of capacity _Newsize | 15 comes from new. Returns the
     /// old heap block, for the caller to delete once it has copied, or null.
     /// </summary>
-    private static unsafe void* StringGrow(std.g* str, uint _Newsize) {
+    private static unsafe void* StringGrow(std.basic_string* str, uint _Newsize) {
         uint capacity = (uint)*(int*)((byte*)str + 24);
         if (_Newsize <= capacity) {
             return null;
@@ -84,9 +84,9 @@ internal partial class Module {
     /// the next byte from the FILE's buffer while its count lasts, else reads it with fgetc. At
     /// the end of the file it returns -1 and sets eof and fail.
     /// </summary>
-    public static unsafe int te(std.bm* stream) {
-        std.br* ios = (std.br*)((byte*)stream + 104);
-        std.bs* buffer = *(std.bs**)((byte*)ios + 40);
+    public static unsafe int te(std.basic_istream* stream) {
+        std.basic_ios* ios = (std.basic_ios*)((byte*)stream + 104);
+        std.basic_streambuf* buffer = *(std.basic_streambuf**)((byte*)ios + 40);
         int ch;
         if (0 < **(int**)((byte*)buffer + 48)) {
             ch = tk(buffer);
@@ -103,7 +103,7 @@ internal partial class Module {
     /// Takes the byte at the get pointer (through its indirection at 32) and counts it off the
     /// get count (through 48).
     /// </summary>
-    public static unsafe int tk(std.bs* streambuf) {
+    public static unsafe int tk(std.basic_streambuf* streambuf) {
         --**(int**)((byte*)streambuf + 48);
         byte** next = *(byte***)((byte*)streambuf + 32);
         byte ch = **next;
@@ -111,7 +111,7 @@ internal partial class Module {
         return ch;
     }
 
-    public static unsafe int uz(std.bs* streambuf) {
+    public static unsafe int uz(std.basic_streambuf* streambuf) {
         byte* next = **(byte***)((byte*)streambuf + 32);
         if (next != null && 0 < **(int**)((byte*)streambuf + 48)) {
             return *next;
@@ -122,7 +122,7 @@ internal partial class Module {
     /// <summary>
     /// Points each indirection at the buffer's own pointer or count and clears those.
     /// </summary>
-    public static unsafe void vr(std.bs* streambuf) {
+    public static unsafe void vr(std.basic_streambuf* streambuf) {
         byte* buffer = (byte*)streambuf;
         for (int offset = 8; offset < 16; offset += 4) {
             *(byte**)(buffer + offset + 8) = buffer + offset;
@@ -139,8 +139,8 @@ internal partial class Module {
     /// has no shift sequence to end (noconv).
     /// </summary>
     [return: MarshalAs(U1)]
-    public static unsafe bool vf(std.bt* filebuf) {
-        std.ca* codecvt = *(std.ca**)((byte*)filebuf + 60);
+    public static unsafe bool vf(std.basic_filebuf* filebuf) {
+        std.codecvt* codecvt = *(std.codecvt**)((byte*)filebuf + 60);
         if (codecvt == null || *((byte*)filebuf + 76) == 0) {
             return true;
         }
@@ -153,11 +153,11 @@ internal partial class Module {
         return true;
     }
 
-    public static unsafe void vg(std.bt* filebuf, std.ca* _Cvt) {
+    public static unsafe void vg(std.basic_filebuf* filebuf, std.codecvt* _Cvt) {
         if (CodecvtAlwaysNoconv((std.codecvt_base*)_Cvt)) {
             *(int*)((byte*)filebuf + 60) = 0;
         } else {
-            *(std.ca**)((byte*)filebuf + 60) = _Cvt;
+            *(std.codecvt**)((byte*)filebuf + 60) = _Cvt;
         }
     }
 
@@ -165,7 +165,7 @@ internal partial class Module {
     /// use_facet for codecvt: the facet the locale holds at 0, else the one made once through
     /// CodecvtGetCategory and kept.
     /// </summary>
-    public static unsafe std.ca* wg(std.locale* _Loc) {
+    public static unsafe std.codecvt* wg(std.locale* _Loc) {
         std.locale.facet* facet = *(std.locale.facet**)_Loc;
         if (facet == null) {
             fixed (std.locale.facet** saved = &_Psave) {
@@ -173,22 +173,22 @@ internal partial class Module {
             }
             facet = _Psave;
         }
-        return (std.ca*)facet;
+        return (std.codecvt*)facet;
     }
 
     /// <summary>
     /// ifstream teardown, handed the basic_ios part: the filebuf lies 96 bytes before it, and
     /// its file is closed if open.
     /// </summary>
-    public static unsafe void ua(std.bn* stream) {
-        FilebufClose((std.bt*)((byte*)stream - 96));
+    public static unsafe void ua(std.basic_ifstream* stream) {
+        FilebufClose((std.basic_filebuf*)((byte*)stream - 96));
     }
 
     /// <summary>
     /// basic_ios teardown: the stream buffer and tie are not the stream's own, so it only lets go
     /// of them.
     /// </summary>
-    public static unsafe void tb(std.br* ios) {
+    public static unsafe void tb(std.basic_ios* ios) {
         *(int*)((byte*)ios + 40) = 0;
         *(int*)((byte*)ios + 44) = 0;
     }
@@ -197,7 +197,7 @@ internal partial class Module {
     /// ctype&lt;char&gt; constructor: a null table takes the one from _Getctype (owned when its
     /// delete flag is set); a given table replaces it, freeing the one from _Getctype.
     /// </summary>
-    public static unsafe std.bk* sa(std.bk* ctype, int _Table, [MarshalAs(U1)] bool _Deletetable, uint _Refs) {
+    public static unsafe std.ctype* sa(std.ctype* ctype, int _Table, [MarshalAs(U1)] bool _Deletetable, uint _Refs) {
         *(int*)ctype = 0;
         *(uint*)((byte*)ctype + 4) = _Refs;
         *(_Ctypevec*)((byte*)ctype + 8) = _Getctype();
@@ -211,7 +211,7 @@ internal partial class Module {
         return ctype;
     }
 
-    public static unsafe std.ca* wl(std.ca* codecvt, uint _Refs) {
+    public static unsafe std.codecvt* wl(std.codecvt* codecvt, uint _Refs) {
         *(int*)codecvt = 0;
         *(uint*)((byte*)codecvt + 4) = _Refs;
         *(long*)((byte*)codecvt + 8) = 0L;

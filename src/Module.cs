@@ -391,11 +391,11 @@ internal partial class Module {
     }
 
     public static unsafe sbyte* RuntimeErrorWhat(std.runtime_error* error) {
-        return StringCStr((std.g*)((byte*)error + 12));
+        return StringCStr((std.basic_string*)((byte*)error + 12));
     }
 
     public static unsafe void ComModuleTerm(ATL.CComModule* module) {
-        oh((ATL.af*)module);
+        oh((ATL.CAtlModuleT*)module);
     }
 
     /// <summary>
@@ -404,7 +404,7 @@ internal partial class Module {
     /// helpers read that state.
     /// </summary>
     [SpecialName]
-    public static unsafe std.g* StringConstruct(std.g* str, std.g* _Right) {
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* str, std.basic_string* _Right) {
         *(int*)((byte*)str + 24) = 15;
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
@@ -414,7 +414,7 @@ internal partial class Module {
     }
 
     [SpecialName]
-    public static unsafe std.g* StringConstruct(std.g* str) {
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* str) {
         *(int*)((byte*)str + 24) = 15;
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
@@ -422,7 +422,7 @@ internal partial class Module {
     }
 
     [SpecialName]
-    public static unsafe std.g* StringConstruct(std.g* str, sbyte* _Ptr) {
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* str, sbyte* _Ptr) {
         *(int*)((byte*)str + 24) = 15;
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
@@ -432,7 +432,7 @@ internal partial class Module {
     }
 
     [SpecialName]
-    public static unsafe std.g* StringConstruct(std.g* str, uint _Count, sbyte _Ch) {
+    public static unsafe std.basic_string* StringConstruct(std.basic_string* str, uint _Count, sbyte _Ch) {
         *(int*)((byte*)str + 24) = 15;
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
@@ -444,7 +444,7 @@ internal partial class Module {
     /// A capacity of 16 or more means the text lives in a heap block at offset 4; below that,
     /// offset 4 is the inline buffer itself and must not be freed.
     /// </summary>
-    public static unsafe void StringDestroy(std.g* str) {
+    public static unsafe void StringDestroy(std.basic_string* str) {
         if (16u <= (uint)*(int*)((byte*)str + 24)) {
             delete(*(void**)((byte*)str + 4));
         }
@@ -472,7 +472,7 @@ internal partial class Module {
     /// otherwise the address of the inline buffer. For example, capacity 15 returns str+4, capacity
     /// 31 returns *(str+4).
     /// </summary>
-    public static unsafe sbyte* StringCStr(std.g* str) {
+    public static unsafe sbyte* StringCStr(std.basic_string* str) {
         sbyte* data;
         if (16u <= (uint)*(int*)((byte*)str + 24)) {
             data = *(sbyte**)((byte*)str + 4);
@@ -486,7 +486,7 @@ internal partial class Module {
     /// Frees the heap block only when _Built is true, so a caller can reset a string whose buffer
     /// was never owned without freeing it.
     /// </summary>
-    public static unsafe void StringTidy(std.g* str, [MarshalAs(U1)] bool _Built) {
+    public static unsafe void StringTidy(std.basic_string* str, [MarshalAs(U1)] bool _Built) {
         if (_Built && 16u <= (uint)*(int*)((byte*)str + 24)) {
             delete(*(void**)((byte*)str + 4));
         }
@@ -508,11 +508,11 @@ internal partial class Module {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)(inner + 4));
     }
 
-    public static unsafe void ObjectLockDestroy(ATL.m* owner) {
+    public static unsafe void ObjectLockDestroy(ATL.CComObjectRootEx* owner) {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)owner + 4));
     }
 
-    public static unsafe sbyte* StringData(std.g* str) {
+    public static unsafe sbyte* StringData(std.basic_string* str) {
         sbyte* data;
         if (16u <= (uint)*(int*)((byte*)str + 24)) {
             data = *(sbyte**)((byte*)str + 4);
@@ -526,7 +526,7 @@ internal partial class Module {
     /// The count at offset 268 is changed without interlocking, so these objects may only be used
     /// from one thread at a time.
     /// </summary>
-    public static unsafe uint ObjectAddRef(ATL.k* obj) {
+    public static unsafe uint ObjectAddRef(ATL.CComObject* obj) {
         *(int*)((byte*)obj + 268) = *(int*)((byte*)obj + 268) + 1;
         return (uint)*(int*)((byte*)obj + 268);
     }
@@ -535,7 +535,7 @@ internal partial class Module {
     /// Reaching zero runs the teardown helper and then frees the object; the returned count must
     /// not be used to touch the object afterwards.
     /// </summary>
-    public static unsafe uint ObjectRelease(ATL.k* obj) {
+    public static unsafe uint ObjectRelease(ATL.CComObject* obj) {
         *(int*)((byte*)obj + 268) = *(int*)((byte*)obj + 268) - 1;
         uint count = (uint)*(int*)((byte*)obj + 268);
         if (count == 0u && obj != null) {
@@ -548,12 +548,12 @@ internal partial class Module {
     /// <summary>
     /// The count at offset 4 is also changed without interlocking, unlike ModuleLock.
     /// </summary>
-    public static unsafe uint RefObjectAddRef(ATL.l* obj) {
+    public static unsafe uint RefObjectAddRef(ATL.CComAggObject* obj) {
         *(int*)((byte*)obj + 4) = *(int*)((byte*)obj + 4) + 1;
         return (uint)*(int*)((byte*)obj + 4);
     }
 
-    public static unsafe uint RefObjectRelease(ATL.l* obj) {
+    public static unsafe uint RefObjectRelease(ATL.CComAggObject* obj) {
         *(int*)((byte*)obj + 4) = *(int*)((byte*)obj + 4) - 1;
         uint count = (uint)*(int*)((byte*)obj + 4);
         if (count == 0u && obj != null) {
@@ -682,7 +682,7 @@ internal partial class Module {
     /// The flag at offset 4 records whether this object holds the lock, so unlocking twice or
     /// unlocking without a lock does not leave the section an extra time.
     /// </summary>
-    public static unsafe void CritSecLockUnlock(ATL.o* lockObject) {
+    public static unsafe void CritSecLockUnlock(ATL.CComCritSecLock* lockObject) {
         if (*((byte*)lockObject + 4) != 0) {
             LeaveCriticalSection(*(_RTL_CRITICAL_SECTION**)lockObject);
             *(sbyte*)((byte*)lockObject + 4) = 0;
@@ -693,7 +693,7 @@ internal partial class Module {
     /// The held flag is set only after a successful enter; on failure the HRESULT is returned and
     /// the flag stays clear.
     /// </summary>
-    public static unsafe int CritSecLockLock(ATL.o* lockObject) {
+    public static unsafe int CritSecLockLock(ATL.CComCritSecLock* lockObject) {
         int hr = CriticalSectionLock(*(ATL.CComCriticalSection**)lockObject);
         if (hr < 0) {
             return hr;
@@ -769,7 +769,7 @@ internal partial class Module {
     /// Frees the key and value arrays but not the entries they point to, then resets the count. It
     /// is safe to call on an empty map.
     /// </summary>
-    public static unsafe void MapRemoveAll(ATL.am* map) {
+    public static unsafe void MapRemoveAll(ATL.CSimpleMap* map) {
         void* keys = *(void**)map;
         if (keys != null) {
             free(keys);
@@ -807,7 +807,7 @@ internal partial class Module {
     /// the keys array is already enlarged and kept, but the count is unchanged, so the map stays
     /// consistent; the return value is 0 on failure and 1 on success.
     /// </summary>
-    public static unsafe int MapAdd(ATL.am* map, sbyte** key, ushort** val) {
+    public static unsafe int MapAdd(ATL.CSimpleMap* map, sbyte** key, ushort** val) {
         sbyte** keys = (sbyte**)realloc(*(void**)map, (uint)(*(int*)((byte*)map + 8) * 4 + 4));
         if (keys == null) {
             return 0;
@@ -835,13 +835,13 @@ internal partial class Module {
     /// The pointer is freed only when it no longer points at the inline storage at offset 4, so the
     /// inline case is never passed to free.
     /// </summary>
-    public static unsafe void TempBufferDestroy(ATL.ap* buffer) {
+    public static unsafe void TempBufferDestroy(ATL.CTempBuffer* buffer) {
         if (*(byte**)buffer != (byte*)buffer + 4) {
             TempBufferFreeHeap(buffer);
         }
     }
 
-    public static unsafe void TempBufferFreeHeap(ATL.ap* buffer) {
+    public static unsafe void TempBufferFreeHeap(ATL.CTempBuffer* buffer) {
         free(*(void**)buffer);
     }
 
@@ -849,7 +849,7 @@ internal partial class Module {
     /// Requests of up to 1024 use the inline storage, and only larger requests go to the heap. A
     /// failed heap allocation raises E_OUTOFMEMORY through qs instead of returning null.
     /// </summary>
-    public static unsafe sbyte* TempBufferAllocate(ATL.ap* buffer, uint nElements) {
+    public static unsafe sbyte* TempBufferAllocate(ATL.CTempBuffer* buffer, uint nElements) {
         if (nElements > 1024u) {
             TempBufferAllocateHeap(buffer, nElements);
         } else {
@@ -858,7 +858,7 @@ internal partial class Module {
         return *(sbyte**)buffer;
     }
 
-    public static unsafe void TempBufferAllocateHeap(ATL.ap* buffer, uint nBytes) {
+    public static unsafe void TempBufferAllocateHeap(ATL.CTempBuffer* buffer, uint nBytes) {
         sbyte* memory = (sbyte*)malloc(nBytes);
         if (memory == null) {
             qs(-2147024882);
@@ -870,20 +870,20 @@ internal partial class Module {
         CoTaskMemFree(*(void**)((byte*)parseBuffer + 8));
     }
 
-    public static unsafe void TempCharBufferDestroy(ATL.az* buffer) {
+    public static unsafe void TempCharBufferDestroy(ATL.CTempCharBuffer* buffer) {
         if (*(byte**)buffer != (byte*)buffer + 4) {
             TempCharBufferFreeHeap(buffer);
         }
     }
 
-    public static unsafe void TempCharBufferFreeHeap(ATL.az* buffer) {
+    public static unsafe void TempCharBufferFreeHeap(ATL.CTempCharBuffer* buffer) {
         free(*(void**)buffer);
     }
 
     /// <summary>
     /// Same scheme as TempBufferAllocate, with a 256-element inline limit.
     /// </summary>
-    public static unsafe sbyte* TempCharBufferAllocate(ATL.az* buffer, uint nElements) {
+    public static unsafe sbyte* TempCharBufferAllocate(ATL.CTempCharBuffer* buffer, uint nElements) {
         if (nElements > 256u) {
             TempCharBufferAllocateHeap(buffer, nElements);
         } else {
@@ -892,7 +892,7 @@ internal partial class Module {
         return *(sbyte**)buffer;
     }
 
-    public static unsafe void TempCharBufferAllocateHeap(ATL.az* buffer, uint nBytes) {
+    public static unsafe void TempCharBufferAllocateHeap(ATL.CTempCharBuffer* buffer, uint nBytes) {
         sbyte* memory = (sbyte*)malloc(nBytes);
         if (memory == null) {
             qs(-2147024882);
@@ -916,20 +916,20 @@ internal partial class Module {
         return RegSetValueExA(*(HKEY__**)regKey, pszValueName, 0u, 7u, (byte*)pszValue, total);
     }
 
-    public static unsafe void TempByteBufferDestroy(ATL.ba* buffer) {
+    public static unsafe void TempByteBufferDestroy(ATL.CTempByteBuffer* buffer) {
         if (*(byte**)buffer != (byte*)buffer + 4) {
             TempByteBufferFreeHeap(buffer);
         }
     }
 
-    public static unsafe void TempByteBufferFreeHeap(ATL.ba* buffer) {
+    public static unsafe void TempByteBufferFreeHeap(ATL.CTempByteBuffer* buffer) {
         free(*(void**)buffer);
     }
 
     /// <summary>
     /// Same scheme as TempCharBufferAllocate, with a 256-byte inline limit.
     /// </summary>
-    public static unsafe byte* TempByteBufferAllocate(ATL.ba* buffer, uint nElements) {
+    public static unsafe byte* TempByteBufferAllocate(ATL.CTempByteBuffer* buffer, uint nElements) {
         if (nElements > 256u) {
             TempByteBufferAllocateHeap(buffer, nElements);
         } else {
@@ -938,7 +938,7 @@ internal partial class Module {
         return *(byte**)buffer;
     }
 
-    public static unsafe void TempByteBufferAllocateHeap(ATL.ba* buffer, uint nBytes) {
+    public static unsafe void TempByteBufferAllocateHeap(ATL.CTempByteBuffer* buffer, uint nBytes) {
         byte* memory = (byte*)malloc(nBytes);
         if (memory == null) {
             qs(-2147024882);
@@ -1076,10 +1076,10 @@ internal partial class Module {
         if (_Ppf != null && *_Ppf == null) {
             void* memory = @new(24u);
             bool constructed = false;
-            std.bk* facet;
+            std.ctype* facet;
             try {
                 if (memory != null) {
-                    facet = sa((std.bk*)memory, 0, false, 0u);
+                    facet = sa((std.ctype*)memory, 0, false, 0u);
                 } else {
                     facet = null;
                 }
@@ -1098,11 +1098,11 @@ internal partial class Module {
     /// The byte is widened as unsigned so characters above 127 index the table correctly instead of
     /// going negative.
     /// </summary>
-    public static unsafe sbyte CtypeToLower(std.bk* ctype, sbyte _Ch) {
+    public static unsafe sbyte CtypeToLower(std.ctype* ctype, sbyte _Ch) {
         return (sbyte)_Tolower((byte)_Ch, (_Ctypevec*)((byte*)ctype + 8));
     }
 
-    public static unsafe sbyte* CtypeToLower(std.bk* ctype, sbyte* _First, sbyte* _Last) {
+    public static unsafe sbyte* CtypeToLower(std.ctype* ctype, sbyte* _First, sbyte* _Last) {
         _Ctypevec* table = (_Ctypevec*)((byte*)ctype + 8);
         while (_First != _Last) {
             *_First = (sbyte)_Tolower((byte)*_First, table);
@@ -1111,11 +1111,11 @@ internal partial class Module {
         return _First;
     }
 
-    public static unsafe sbyte CtypeToUpper(std.bk* ctype, sbyte _Ch) {
+    public static unsafe sbyte CtypeToUpper(std.ctype* ctype, sbyte _Ch) {
         return (sbyte)_Toupper((byte)_Ch, (_Ctypevec*)((byte*)ctype + 8));
     }
 
-    public static unsafe sbyte* CtypeToUpper(std.bk* ctype, sbyte* _First, sbyte* _Last) {
+    public static unsafe sbyte* CtypeToUpper(std.ctype* ctype, sbyte* _First, sbyte* _Last) {
         _Ctypevec* table = (_Ctypevec*)((byte*)ctype + 8);
         while (_First != _Last) {
             *_First = (sbyte)_Toupper((byte)*_First, table);
@@ -1124,11 +1124,11 @@ internal partial class Module {
         return _First;
     }
 
-    public static unsafe sbyte CtypeWiden(std.bk* ctype, sbyte _Byte) {
+    public static unsafe sbyte CtypeWiden(std.ctype* ctype, sbyte _Byte) {
         return _Byte;
     }
 
-    public static unsafe sbyte CtypeNarrow(std.bk* ctype, sbyte _Ch, sbyte defaultChar) {
+    public static unsafe sbyte CtypeNarrow(std.ctype* ctype, sbyte _Ch, sbyte defaultChar) {
         return _Ch;
     }
 
@@ -1136,11 +1136,11 @@ internal partial class Module {
     /// Reads four bytes in little-endian order. For example, bytes 01 02 03 04 give 0x04030201.
     /// End-of-file is not checked, so the value is only valid when four bytes remain.
     /// </summary>
-    public static unsafe uint ReadUInt32(CIconExtractor* extractor, std.bn* ifs) {
-        uint byte0 = (uint)te((std.bm*)ifs);
-        uint byte1 = (uint)te((std.bm*)ifs);
-        uint byte2 = (uint)te((std.bm*)ifs);
-        return (((uint)(te((std.bm*)ifs) * 256) + byte2) * 256u + byte1) * 256u + byte0;
+    public static unsafe uint ReadUInt32(CIconExtractor* extractor, std.basic_ifstream* ifs) {
+        uint byte0 = (uint)te((std.basic_istream*)ifs);
+        uint byte1 = (uint)te((std.basic_istream*)ifs);
+        uint byte2 = (uint)te((std.basic_istream*)ifs);
+        return (((uint)(te((std.basic_istream*)ifs) * 256) + byte2) * 256u + byte1) * 256u + byte0;
     }
 
     /// <summary>
@@ -1180,13 +1180,13 @@ internal partial class Module {
         return hr;
     }
 
-    public static unsafe void FileStreamDestroyBase(std.bn* stream) {
-        std.bn* stateBase = (std.bn*)((byte*)stream + 104);
+    public static unsafe void FileStreamDestroyBase(std.basic_ifstream* stream) {
+        std.basic_ifstream* stateBase = (std.basic_ifstream*)((byte*)stream + 104);
         ua(stateBase);
-        tb((std.br*)stateBase);
+        tb((std.basic_ios*)stateBase);
     }
 
-    public static unsafe std.g* StringSubstr(std.g* str, std.g* result, uint _Off, uint _Count) {
+    public static unsafe std.basic_string* StringSubstr(std.basic_string* str, std.basic_string* result, uint _Off, uint _Count) {
         *(int*)((byte*)result + 24) = 15;
         *(int*)((byte*)result + 20) = 0;
         *(sbyte*)((byte*)result + 4) = 0;
@@ -1198,7 +1198,7 @@ internal partial class Module {
     /// Does nothing for a zero state. It adds the bad bit (4) when the stream buffer pointer at
     /// offset 40 is null, because a stream with no buffer cannot be in a good state.
     /// </summary>
-    public static unsafe void IosSetState(std.br* ios, int _State, [MarshalAs(U1)] bool _Except) {
+    public static unsafe void IosSetState(std.basic_ios* ios, int _State, [MarshalAs(U1)] bool _Except) {
         if (_State != 0) {
             int state = *(int*)((byte*)ios + 4) | _State;
             int newState;
@@ -1211,7 +1211,7 @@ internal partial class Module {
         }
     }
 
-    public static unsafe int StreambufUflow(std.bs* streambuf) {
+    public static unsafe int StreambufUflow(std.basic_streambuf* streambuf) {
         int ch;
         if (-1 == uz(streambuf)) {
             ch = -1;
@@ -1221,55 +1221,55 @@ internal partial class Module {
         return ch;
     }
 
-    public static unsafe int StreambufPbackfail(std.bs* streambuf, int ch) {
+    public static unsafe int StreambufPbackfail(std.basic_streambuf* streambuf, int ch) {
         return -1;
     }
 
-    public static unsafe int StreambufOverflow(std.bs* streambuf, int ch) {
+    public static unsafe int StreambufOverflow(std.basic_streambuf* streambuf, int ch) {
         return -1;
     }
 
-    public static unsafe int StreambufShowmanyc(std.bs* streambuf) {
+    public static unsafe int StreambufShowmanyc(std.basic_streambuf* streambuf) {
         return 0;
     }
 
-    public static unsafe int StreambufUnderflow(std.bs* streambuf) {
+    public static unsafe int StreambufUnderflow(std.basic_streambuf* streambuf) {
         return -1;
     }
 
     /// <summary>
     /// Always reports failure with an invalid position, because this base buffer cannot seek.
     /// </summary>
-    public static unsafe std.bp* StreambufSeekoff(std.bs* streambuf, std.bp* result, int offset, int way, int mode) {
+    public static unsafe std.fpos* StreambufSeekoff(std.basic_streambuf* streambuf, std.fpos* result, int offset, int way, int mode) {
         *(int*)result = _BADOFF;
         *(long*)((byte*)result + 8) = _Fpz;
         *(int*)((byte*)result + 16) = ja;
         return result;
     }
 
-    public static unsafe std.bp* StreambufSeekpos(std.bs* streambuf, std.bp* result, std.bp position, int mode) {
+    public static unsafe std.fpos* StreambufSeekpos(std.basic_streambuf* streambuf, std.fpos* result, std.fpos position, int mode) {
         *(int*)result = _BADOFF;
         *(long*)((byte*)result + 8) = _Fpz;
         *(int*)((byte*)result + 16) = ja;
         return result;
     }
 
-    public static unsafe std.bs* StreambufSetbuf(std.bs* streambuf, sbyte* buffer, int count) {
+    public static unsafe std.basic_streambuf* StreambufSetbuf(std.basic_streambuf* streambuf, sbyte* buffer, int count) {
         return streambuf;
     }
 
-    public static unsafe int StreambufSync(std.bs* streambuf) {
+    public static unsafe int StreambufSync(std.basic_streambuf* streambuf) {
         return 0;
     }
 
-    public static unsafe void StreambufImbue(std.bs* streambuf, std.locale* locale) {
+    public static unsafe void StreambufImbue(std.basic_streambuf* streambuf, std.locale* locale) {
     }
 
     /// <summary>
     /// A null buffer with zero count means unbuffered mode (4); anything else means full buffering
     /// (0). Returns null when there is no open file or setvbuf rejects the request.
     /// </summary>
-    public static unsafe std.bs* FilebufSetbuf(std.bt* filebuf, sbyte* _Buffer, int _Count) {
+    public static unsafe std.basic_streambuf* FilebufSetbuf(std.basic_filebuf* filebuf, sbyte* _Buffer, int _Count) {
         _iobuf* file = *(_iobuf**)((byte*)filebuf + 92);
         if (file != null) {
             int mode;
@@ -1279,22 +1279,22 @@ internal partial class Module {
                 mode = 0;
             }
             if (setvbuf(file, _Buffer, mode, (uint)_Count) == 0) {
-                return (std.bs*)filebuf;
+                return (std.basic_streambuf*)filebuf;
             }
         }
         return null;
     }
 
-    public static unsafe void FilebufImbue(std.bt* filebuf, std.locale* _Loc) {
+    public static unsafe void FilebufImbue(std.basic_filebuf* filebuf, std.locale* _Loc) {
         vg(filebuf, wg(_Loc));
     }
 
-    public static unsafe std.g* lo(std.g* str, sbyte* _Ptr) {
+    public static unsafe std.basic_string* lo(std.basic_string* str, sbyte* _Ptr) {
         uint length = strlen(_Ptr);
         return lo(str, _Ptr, length);
     }
 
-    public static unsafe std.bu* StringBegin(std.g* str, std.bu* iterator) {
+    public static unsafe std._String_iterator* StringBegin(std.basic_string* str, std._String_iterator* iterator) {
         sbyte* data;
         if (16u <= (uint)*(int*)((byte*)str + 24)) {
             data = *(sbyte**)((byte*)str + 4);
@@ -1309,11 +1309,11 @@ internal partial class Module {
     /// The state is reset only when the file is open, the pending output was written and fclose
     /// succeeded. Otherwise the call returns null and leaves the buffer as it was.
     /// </summary>
-    public static unsafe std.bt* FilebufClose(std.bt* filebuf) {
+    public static unsafe std.basic_filebuf* FilebufClose(std.basic_filebuf* filebuf) {
         if (*(int*)((byte*)filebuf + 92) != 0 && vf(filebuf) && fclose(*(_iobuf**)((byte*)filebuf + 92)) == 0) {
             *(sbyte*)((byte*)filebuf + 84) = 0;
             *(sbyte*)((byte*)filebuf + 76) = 0;
-            vr((std.bs*)filebuf);
+            vr((std.basic_streambuf*)filebuf);
             *(int*)((byte*)filebuf + 92) = 0;
             *(int*)((byte*)filebuf + 80) = it;
             *(int*)((byte*)filebuf + 64) = it;
@@ -1323,19 +1323,19 @@ internal partial class Module {
         return null;
     }
 
-    public static unsafe int CodecvtIn(std.ca* codecvt, int* state, sbyte* _First1, sbyte* _Last1, sbyte** _Mid1, sbyte* _First2, sbyte* _Last2, sbyte** _Mid2) {
+    public static unsafe int CodecvtIn(std.codecvt* codecvt, int* state, sbyte* _First1, sbyte* _Last1, sbyte** _Mid1, sbyte* _First2, sbyte* _Last2, sbyte** _Mid2) {
         *_Mid1 = _First1;
         *_Mid2 = _First2;
         return 3;
     }
 
-    public static unsafe int CodecvtOut(std.ca* codecvt, int* state, sbyte* _First1, sbyte* _Last1, sbyte** _Mid1, sbyte* _First2, sbyte* _Last2, sbyte** _Mid2) {
+    public static unsafe int CodecvtOut(std.codecvt* codecvt, int* state, sbyte* _First1, sbyte* _Last1, sbyte** _Mid1, sbyte* _First2, sbyte* _Last2, sbyte** _Mid2) {
         *_Mid1 = _First1;
         *_Mid2 = _First2;
         return 3;
     }
 
-    public static unsafe int CodecvtUnshift(std.ca* codecvt, int* state, sbyte* first, sbyte* last, sbyte** mid) {
+    public static unsafe int CodecvtUnshift(std.codecvt* codecvt, int* state, sbyte* first, sbyte* last, sbyte** mid) {
         return 3;
     }
 
@@ -1344,10 +1344,10 @@ internal partial class Module {
     /// sides share the C runtime buffer. A null file leaves those pointers unset and only marks the
     /// buffer closed.
     /// </summary>
-    public static unsafe void FilebufInit(std.bt* filebuf, _iobuf* _File, int _Which) {
+    public static unsafe void FilebufInit(std.basic_filebuf* filebuf, _iobuf* _File, int _Which) {
         *(bool*)((byte*)filebuf + 84) = _Which == 1;
         *(sbyte*)((byte*)filebuf + 76) = 0;
-        vr((std.bs*)filebuf);
+        vr((std.basic_streambuf*)filebuf);
         if (_File != null) {
             sbyte** bufferBase = (sbyte**)((byte*)_File + 8);
             *(sbyte***)((byte*)filebuf + 16) = bufferBase;
@@ -1368,11 +1368,11 @@ internal partial class Module {
     /// Recurses into the right subtree and loops down the left, so the recursion depth follows only
     /// right branches. The loop stops at a node whose flag at offset 21 marks the sentinel.
     /// </summary>
-    public static unsafe void TreeErase(std.bz* tree, std.cb._Node* _Rootnode) {
-        std.cb._Node* node = _Rootnode;
+    public static unsafe void TreeErase(std._Tree* tree, std._Tree_nod._Node* _Rootnode) {
+        std._Tree_nod._Node* node = _Rootnode;
         while (*(sbyte*)((byte*)node + 21) == 0) {
-            TreeErase(tree, *(std.cb._Node**)((byte*)node + 8));
-            node = *(std.cb._Node**)node;
+            TreeErase(tree, *(std._Tree_nod._Node**)((byte*)node + 8));
+            node = *(std._Tree_nod._Node**)node;
             delete((void*)_Rootnode);
             _Rootnode = node;
         }
@@ -1385,10 +1385,10 @@ internal partial class Module {
         if (_Ppf != null && *_Ppf == null) {
             void* memory = @new(16u);
             bool constructed = false;
-            std.ca* facet;
+            std.codecvt* facet;
             try {
                 if (memory != null) {
-                    facet = wl((std.ca*)memory, 0u);
+                    facet = wl((std.codecvt*)memory, 0u);
                 } else {
                     facet = null;
                 }
@@ -1408,7 +1408,7 @@ internal partial class Module {
     /// after _Off. Equal prefixes are then ordered by length; for example, "ab" against "abc" gives
     /// -1.
     /// </summary>
-    public static unsafe int StringCompare(std.g* str, uint _Off, uint _N0, sbyte* _Ptr, uint _Count) {
+    public static unsafe int StringCompare(std.basic_string* str, uint _Off, uint _N0, sbyte* _Ptr, uint _Count) {
         if ((uint)*(int*)((byte*)str + 20) < _Off) {
             StringOutOfRange((std._String_base*)str);
         }

@@ -30,8 +30,8 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Size = 272)] internal struct CIconExtractor { }
 
 namespace std {
-    [StructLayout(LayoutKind.Sequential, Size = 28)] internal struct g { }
-    [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct bu { }
+    [StructLayout(LayoutKind.Sequential, Size = 28)] internal struct basic_string { }
+    [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct _String_iterator { }
     [StructLayout(LayoutKind.Sequential, Size = 1)] internal struct _String_base { }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct logic_error { }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct runtime_error { }
@@ -41,18 +41,18 @@ namespace std {
         [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct facet { }
         [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct _Locimp { }
     }
-    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct bk { }
-    [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct ca { }
+    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct ctype { }
+    [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct codecvt { }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct ios_base { }
-    [StructLayout(LayoutKind.Sequential, Size = 52)] internal struct br { }
-    [StructLayout(LayoutKind.Sequential, Size = 60)] internal struct bs { }
-    [StructLayout(LayoutKind.Sequential, Size = 96)] internal struct bt { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct bm { }
-    [StructLayout(LayoutKind.Sequential, Size = 156)] internal struct bn { }
-    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct bp { }
-    [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct bz { }
+    [StructLayout(LayoutKind.Sequential, Size = 52)] internal struct basic_ios { }
+    [StructLayout(LayoutKind.Sequential, Size = 60)] internal struct basic_streambuf { }
+    [StructLayout(LayoutKind.Sequential, Size = 96)] internal struct basic_filebuf { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct basic_istream { }
+    [StructLayout(LayoutKind.Sequential, Size = 156)] internal struct basic_ifstream { }
+    [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct fpos { }
+    [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct _Tree { }
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct cb {
+    internal struct _Tree_nod {
         [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct _Node { }
     }
     [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct _Mutex { }
@@ -67,24 +67,24 @@ namespace ATL {
     }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct CAtlModule { }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct CComModule { }
-    [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct af { }
+    [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct CAtlModuleT { }
     [StructLayout(LayoutKind.Sequential, Size = 36)] internal struct CComClassFactory { }
-    [StructLayout(LayoutKind.Sequential, Size = 28)] internal struct m { }
-    [StructLayout(LayoutKind.Sequential, Size = 272)] internal struct k { }
-    [StructLayout(LayoutKind.Sequential, Size = 280)] internal struct l { }
+    [StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CComObjectRootEx { }
+    [StructLayout(LayoutKind.Sequential, Size = 272)] internal struct CComObject { }
+    [StructLayout(LayoutKind.Sequential, Size = 280)] internal struct CComAggObject { }
     [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct CComCriticalSection { }
     [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct CComAutoCriticalSection { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CRegKey { }
     [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct CComBSTR { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct o { }
+    [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct CComCritSecLock { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct _ATL_REGMAP_ENTRY { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct _ATL_CATMAP_ENTRY { }
     [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct CRegObject { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct CExpansionVector { }
-    [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct am { }
-    [StructLayout(LayoutKind.Sequential, Size = 1028)] internal struct ap { }
-    [StructLayout(LayoutKind.Sequential, Size = 260)] internal struct az { }
-    [StructLayout(LayoutKind.Sequential, Size = 260)] internal struct ba { }
+    [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct CSimpleMap { }
+    [StructLayout(LayoutKind.Sequential, Size = 1028)] internal struct CTempBuffer { }
+    [StructLayout(LayoutKind.Sequential, Size = 260)] internal struct CTempCharBuffer { }
+    [StructLayout(LayoutKind.Sequential, Size = 260)] internal struct CTempByteBuffer { }
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct CRegParser {
         [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct CParseBuffer { }

@@ -19,11 +19,11 @@ public unsafe class AtlTests {
         byte* lockObject = stackalloc byte[8];
         *(IntPtr*)lockObject = section;
         lockObject[4] = 0;
-        Assert.Equal(0, Module.CritSecLockLock((ATL.o*)lockObject));
+        Assert.Equal(0, Module.CritSecLockLock((ATL.CComCritSecLock*)lockObject));
         Assert.Equal(1, lockObject[4]);
         // Held twice; the second unlock must not leave the section again.
-        Module.CritSecLockUnlock((ATL.o*)lockObject);
-        Module.CritSecLockUnlock((ATL.o*)lockObject);
+        Module.CritSecLockUnlock((ATL.CComCritSecLock*)lockObject);
+        Module.CritSecLockUnlock((ATL.CComCritSecLock*)lockObject);
         Assert.Equal(0, lockObject[4]);
 
         var entered = new ManualResetEventSlim();
@@ -93,13 +93,13 @@ public unsafe class AtlTests {
         void* obj;
         Assert.Equal(0, Module.CreateInstance(null, (_GUID*)&iid, &obj));
         Assert.Equal(before + 1, Module.GetLockCount(TheModule));
-        Assert.Equal(2u, Module.ObjectAddRef((ATL.k*)obj));
-        Assert.Equal(1u, Module.ObjectRelease((ATL.k*)obj));
+        Assert.Equal(2u, Module.ObjectAddRef((ATL.CComObject*)obj));
+        Assert.Equal(1u, Module.ObjectRelease((ATL.CComObject*)obj));
         uint flags = 0u;
         Assert.Equal(0, Module.GetLocation((CIconExtractor*)obj, null, 0u, null, null, 32u, &flags));
         flags = 1u;
         Assert.Equal(unchecked((int)0x8000000A), Module.GetLocation((CIconExtractor*)obj, null, 0u, null, null, 32u, &flags));
-        Assert.Equal(0u, Module.ObjectRelease((ATL.k*)obj));
+        Assert.Equal(0u, Module.ObjectRelease((ATL.CComObject*)obj));
         Assert.Equal(before, Module.GetLockCount(TheModule));
 
         // Aggregated: only IUnknown, with the outer object kept by the contained one.
@@ -107,9 +107,9 @@ public unsafe class AtlTests {
         iid = IUnknown;
         Assert.Equal(0, Module.CreateInstance(&outer, (_GUID*)&iid, &obj));
         Assert.Equal((IntPtr)(&outer), *(IntPtr*)((byte*)obj + 276));
-        Assert.Equal(2u, Module.RefObjectAddRef((ATL.l*)obj));
-        Assert.Equal(1u, Module.RefObjectRelease((ATL.l*)obj));
-        Assert.Equal(0u, Module.RefObjectRelease((ATL.l*)obj));
+        Assert.Equal(2u, Module.RefObjectAddRef((ATL.CComAggObject*)obj));
+        Assert.Equal(1u, Module.RefObjectRelease((ATL.CComAggObject*)obj));
+        Assert.Equal(0u, Module.RefObjectRelease((ATL.CComAggObject*)obj));
         Assert.Equal(before, Module.GetLockCount(TheModule));
     }
 

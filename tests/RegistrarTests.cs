@@ -63,7 +63,7 @@ public unsafe class RegistrarTests {
     [Fact]
     public void TheReplacementsMapAddsInOrderAndClears() {
         byte* registrar = stackalloc byte[16];
-        ATL.am* map = (ATL.am*)(registrar + 4);
+        ATL.CSimpleMap* map = (ATL.CSimpleMap*)(registrar + 4);
         for (int i = 0; i < 3; i++) {
             sbyte* key = (sbyte*)Module.malloc(2u);
             key[0] = (sbyte)('A' + i);
@@ -80,14 +80,14 @@ public unsafe class RegistrarTests {
     [Fact]
     public void TempBuffersStayInlineUpToTheirLimit() {
         byte* buffer = stackalloc byte[1028];
-        Assert.True(Module.TempBufferAllocate((ATL.ap*)buffer, 1024u) == buffer + 4);
-        Assert.True(Module.TempBufferAllocate((ATL.ap*)buffer, 1025u) != buffer + 4);
-        Module.TempBufferDestroy((ATL.ap*)buffer);
-        Assert.True(Module.TempCharBufferAllocate((ATL.az*)buffer, 256u) == buffer + 4);
-        Assert.True(Module.TempByteBufferAllocate((ATL.ba*)buffer, 257u) != buffer + 4);
-        Module.TempByteBufferDestroy((ATL.ba*)buffer);
+        Assert.True(Module.TempBufferAllocate((ATL.CTempBuffer*)buffer, 1024u) == buffer + 4);
+        Assert.True(Module.TempBufferAllocate((ATL.CTempBuffer*)buffer, 1025u) != buffer + 4);
+        Module.TempBufferDestroy((ATL.CTempBuffer*)buffer);
+        Assert.True(Module.TempCharBufferAllocate((ATL.CTempCharBuffer*)buffer, 256u) == buffer + 4);
+        Assert.True(Module.TempByteBufferAllocate((ATL.CTempByteBuffer*)buffer, 257u) != buffer + 4);
+        Module.TempByteBufferDestroy((ATL.CTempByteBuffer*)buffer);
         IntPtr address = (IntPtr)buffer;
-        Assert.Throws<OutOfMemoryException>(() => Module.TempCharBufferAllocate((ATL.az*)address, uint.MaxValue));
+        Assert.Throws<OutOfMemoryException>(() => Module.TempCharBufferAllocate((ATL.CTempCharBuffer*)address, uint.MaxValue));
     }
 
     [Fact]

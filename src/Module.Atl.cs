@@ -41,14 +41,14 @@ internal partial class Module {
     /// interface it answers is handed out as the object's own address. An interface it does not
     /// answer gives E_NOINTERFACE, and the object is freed again.
     /// </summary>
-    public static unsafe int ly(void* pv, _GUID* riid, void** ppv) {
+    public static unsafe int ObjectCreateInstance(void* pv, _GUID* riid, void** ppv) {
         *ppv = null;
         ATL.CComObject* obj = (ATL.CComObject*)NewObject(272u);
         if (obj == null) {
             return -2147024882;
         }
         if (!AnswersInterface(riid, ExtractorInterfaces.Length)) {
-            mg(obj);
+            ObjectDestroy(obj);
             delete((void*)obj);
             return -2147467262;
         }
@@ -62,7 +62,7 @@ internal partial class Module {
     /// with the outer IUnknown at its offset 268) and locks the module. Only IUnknown may be
     /// asked; anything else gives E_NOINTERFACE and frees the object.
     /// </summary>
-    public static unsafe int lz(void* pv, _GUID* riid, void** ppv) {
+    public static unsafe int RefObjectCreateInstance(void* pv, _GUID* riid, void** ppv) {
         *ppv = null;
         ATL.CComAggObject* obj = (ATL.CComAggObject*)NewObject(280u);
         if (obj == null) {
@@ -70,7 +70,7 @@ internal partial class Module {
         }
         *(void**)((byte*)obj + 8 + 268) = pv;
         if (!AnswersInterface(riid, 1)) {
-            ml(obj);
+            RefObjectDestroy(obj);
             delete((void*)obj);
             return -2147467262;
         }
@@ -107,15 +107,15 @@ internal partial class Module {
     /// <summary>
     /// The extractor holds nothing outside its own block, so its teardown only unlocks the module.
     /// </summary>
-    public static unsafe void mg(ATL.CComObject* obj) {
+    public static unsafe void ObjectDestroy(ATL.CComObject* obj) {
         ModuleUnlock((ATL.CAtlModule*)_Module);
     }
 
-    public static unsafe void ml(ATL.CComAggObject* obj) {
+    public static unsafe void RefObjectDestroy(ATL.CComAggObject* obj) {
         ModuleUnlock((ATL.CAtlModule*)_Module);
     }
 
-    public static unsafe void oh(ATL.CAtlModuleT* module) {
+    public static unsafe void AtlModuleTerm(ATL.CAtlModuleT* module) {
         if (*(int*)((byte*)module + 4) != 0) {
             DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)module + 16));
             *(int*)((byte*)module + 4) = 0;
@@ -126,7 +126,7 @@ internal partial class Module {
     /// AtlThrow: the HRESULT as the exception that stands for it (E_OUTOFMEMORY as
     /// OutOfMemoryException).
     /// </summary>
-    public static void qs(int hr) {
+    public static void AtlThrow(int hr) {
         throw Marshal.GetExceptionForHR(hr);
     }
 }

@@ -14,9 +14,9 @@ internal partial class Module {
     /// <summary>
     /// A resource number is found under the name "#number", as FindResource takes it.
     /// </summary>
-    public static unsafe int os(ATL.CAtlModule* module, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
+    public static unsafe int UpdateRegistryFromResource(ATL.CAtlModule* module, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
         fixed (byte* name = Encoding.ASCII.GetBytes("#" + nResID + "\0")) {
-            return os(module, (sbyte*)name, bRegister, pMapEntries);
+            return UpdateRegistryFromResource(module, (sbyte*)name, bRegister, pMapEntries);
         }
     }
 
@@ -26,7 +26,7 @@ internal partial class Module {
     /// ERROR_RESOURCE_NAME_NOT_FOUND as an HRESULT; one that cannot be parsed, or names a
     /// replacement that is not in the map, gives DISP_E_EXCEPTION.
     /// </summary>
-    public static unsafe int os(ATL.CAtlModule* module, sbyte* lpszRes, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
+    public static unsafe int UpdateRegistryFromResource(ATL.CAtlModule* module, sbyte* lpszRes, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
         byte[] script;
         using (Stream stream = typeof(Module).Assembly.GetManifestResourceStream("REGISTRY." + new string(lpszRes))) {
             if (stream == null) {
@@ -62,7 +62,7 @@ internal partial class Module {
     /// <summary>
     /// Frees each replacement's key and value, then the map's arrays.
     /// </summary>
-    public static unsafe int ox(ATL.CExpansionVector* vector) {
+    public static unsafe int ExpansionVectorClear(ATL.CExpansionVector* vector) {
         for (int i = 0; i < *(int*)((byte*)vector + 8); i++) {
             free((*(void***)vector)[i]);
             free((*(void***)((byte*)vector + 4))[i]);
@@ -71,13 +71,14 @@ internal partial class Module {
         return 0;
     }
 
-    public static unsafe void pf(ATL.CSimpleMap* map, int nIndex, sbyte** key, ushort** val) {
+    public static unsafe void MapSetAtIndex(ATL.CSimpleMap* map, int nIndex, sbyte** key, ushort** val) {
         (*(sbyte***)map)[nIndex] = *key;
         (*(ushort***)((byte*)map + 4))[nIndex] = *val;
     }
 
     /// <summary>
-    /// Adds copies of a key (made narrow) and its value to the map, which frees them in ox.
+    /// Adds copies of a key (made narrow) and its value to the map, which frees them in
+    /// ExpansionVectorClear.
     /// </summary>
     private static unsafe void RegistryAddReplacement(ATL.CSimpleMap* map, ushort* key, ushort* value, bool escapeQuotes) {
         int keyLength = new string((char*)key).Length;
@@ -93,7 +94,7 @@ internal partial class Module {
         if (MapAdd(map, &keyCopy, &valueCopy) == 0) {
             free(keyCopy);
             free(valueCopy);
-            qs(-2147024882);
+            AtlThrow(-2147024882);
         }
     }
 

@@ -8,9 +8,9 @@ internal partial class Module {
 
     public static readonly long _Fpz = 0L;
 
-    public static readonly int ja = 0;
+    public static readonly int _Stz = 0;
 
-    public static readonly int it = 0;
+    public static readonly int _Stinit = 0;
 
     /// <summary>
     /// The codecvt facet that use_facet made for locales without one of their own, kept for the
@@ -22,7 +22,7 @@ internal partial class Module {
     /// Assigns _Count characters of _Right from _Off. An offset past _Right's size is out of
     /// range; the count is clipped to what is left.
     /// </summary>
-    public static unsafe std.basic_string* lo(std.basic_string* str, std.basic_string* _Right, uint _Off, uint _Count) {
+    public static unsafe std.basic_string* StringAssign(std.basic_string* str, std.basic_string* _Right, uint _Off, uint _Count) {
         uint size = (uint)*(int*)((byte*)_Right + 20);
         if (size < _Off) {
             StringOutOfRange((std._String_base*)str);
@@ -30,13 +30,13 @@ internal partial class Module {
         if (size - _Off < _Count) {
             _Count = size - _Off;
         }
-        return lo(str, StringData(_Right) + _Off, _Count);
+        return StringAssign(str, StringData(_Right) + _Off, _Count);
     }
 
     /// <summary>
     /// The old heap block is freed only after the copy, so _Ptr may point into the string itself.
     /// </summary>
-    public static unsafe std.basic_string* lo(std.basic_string* str, sbyte* _Ptr, uint _Count) {
+    public static unsafe std.basic_string* StringAssign(std.basic_string* str, sbyte* _Ptr, uint _Count) {
         void* oldBlock = StringGrow(str, _Count);
         sbyte* data = StringData(str);
         memmove(data, _Ptr, _Count);
@@ -48,7 +48,7 @@ internal partial class Module {
         return str;
     }
 
-    public static unsafe std.basic_string* lo(std.basic_string* str, uint _Count, sbyte _Ch) {
+    public static unsafe std.basic_string* StringAssign(std.basic_string* str, uint _Count, sbyte _Ch) {
         void* oldBlock = StringGrow(str, _Count);
         if (oldBlock != null) {
             delete(oldBlock);
@@ -84,12 +84,12 @@ internal partial class Module {
     /// the next byte from the FILE's buffer while its count lasts, else reads it with fgetc. At
     /// the end of the file it returns -1 and sets eof and fail.
     /// </summary>
-    public static unsafe int te(std.basic_istream* stream) {
+    public static unsafe int IstreamGet(std.basic_istream* stream) {
         std.basic_ios* ios = (std.basic_ios*)((byte*)stream + 104);
         std.basic_streambuf* buffer = *(std.basic_streambuf**)((byte*)ios + 40);
         int ch;
         if (0 < **(int**)((byte*)buffer + 48)) {
-            ch = tk(buffer);
+            ch = StreambufGninc(buffer);
         } else {
             ch = fgetc(*(_iobuf**)((byte*)buffer + 92));
         }
@@ -103,7 +103,7 @@ internal partial class Module {
     /// Takes the byte at the get pointer (through its indirection at 32) and counts it off the
     /// get count (through 48).
     /// </summary>
-    public static unsafe int tk(std.basic_streambuf* streambuf) {
+    public static unsafe int StreambufGninc(std.basic_streambuf* streambuf) {
         --**(int**)((byte*)streambuf + 48);
         byte** next = *(byte***)((byte*)streambuf + 32);
         byte ch = **next;
@@ -111,7 +111,7 @@ internal partial class Module {
         return ch;
     }
 
-    public static unsafe int uz(std.basic_streambuf* streambuf) {
+    public static unsafe int StreambufSgetc(std.basic_streambuf* streambuf) {
         byte* next = **(byte***)((byte*)streambuf + 32);
         if (next != null && 0 < **(int**)((byte*)streambuf + 48)) {
             return *next;
@@ -122,7 +122,7 @@ internal partial class Module {
     /// <summary>
     /// Points each indirection at the buffer's own pointer or count and clears those.
     /// </summary>
-    public static unsafe void vr(std.basic_streambuf* streambuf) {
+    public static unsafe void StreambufInit(std.basic_streambuf* streambuf) {
         byte* buffer = (byte*)streambuf;
         for (int offset = 8; offset < 16; offset += 4) {
             *(byte**)(buffer + offset + 8) = buffer + offset;
@@ -139,7 +139,7 @@ internal partial class Module {
     /// has no shift sequence to end (noconv).
     /// </summary>
     [return: MarshalAs(U1)]
-    public static unsafe bool vf(std.basic_filebuf* filebuf) {
+    public static unsafe bool FilebufEndwrite(std.basic_filebuf* filebuf) {
         std.codecvt* codecvt = *(std.codecvt**)((byte*)filebuf + 60);
         if (codecvt == null || *((byte*)filebuf + 76) == 0) {
             return true;
@@ -153,7 +153,7 @@ internal partial class Module {
         return true;
     }
 
-    public static unsafe void vg(std.basic_filebuf* filebuf, std.codecvt* _Cvt) {
+    public static unsafe void FilebufInitcvt(std.basic_filebuf* filebuf, std.codecvt* _Cvt) {
         if (CodecvtAlwaysNoconv((std.codecvt_base*)_Cvt)) {
             *(int*)((byte*)filebuf + 60) = 0;
         } else {
@@ -165,7 +165,7 @@ internal partial class Module {
     /// use_facet for codecvt: the facet the locale holds at 0, else the one made once through
     /// CodecvtGetCategory and kept.
     /// </summary>
-    public static unsafe std.codecvt* wg(std.locale* _Loc) {
+    public static unsafe std.codecvt* UseCodecvtFacet(std.locale* _Loc) {
         std.locale.facet* facet = *(std.locale.facet**)_Loc;
         if (facet == null) {
             fixed (std.locale.facet** saved = &_Psave) {
@@ -180,7 +180,7 @@ internal partial class Module {
     /// ifstream teardown, handed the basic_ios part: the filebuf lies 96 bytes before it, and
     /// its file is closed if open.
     /// </summary>
-    public static unsafe void ua(std.basic_ifstream* stream) {
+    public static unsafe void FileStreamDestroy(std.basic_ifstream* stream) {
         FilebufClose((std.basic_filebuf*)((byte*)stream - 96));
     }
 
@@ -188,7 +188,7 @@ internal partial class Module {
     /// basic_ios teardown: the stream buffer and tie are not the stream's own, so it only lets go
     /// of them.
     /// </summary>
-    public static unsafe void tb(std.basic_ios* ios) {
+    public static unsafe void IosDestroy(std.basic_ios* ios) {
         *(int*)((byte*)ios + 40) = 0;
         *(int*)((byte*)ios + 44) = 0;
     }
@@ -197,7 +197,7 @@ internal partial class Module {
     /// ctype&lt;char&gt; constructor: a null table takes the one from _Getctype (owned when its
     /// delete flag is set); a given table replaces it, freeing the one from _Getctype.
     /// </summary>
-    public static unsafe std.ctype* sa(std.ctype* ctype, int _Table, [MarshalAs(U1)] bool _Deletetable, uint _Refs) {
+    public static unsafe std.ctype* CtypeConstruct(std.ctype* ctype, int _Table, [MarshalAs(U1)] bool _Deletetable, uint _Refs) {
         *(int*)ctype = 0;
         *(uint*)((byte*)ctype + 4) = _Refs;
         *(_Ctypevec*)((byte*)ctype + 8) = _Getctype();
@@ -211,7 +211,7 @@ internal partial class Module {
         return ctype;
     }
 
-    public static unsafe std.codecvt* wl(std.codecvt* codecvt, uint _Refs) {
+    public static unsafe std.codecvt* CodecvtConstruct(std.codecvt* codecvt, uint _Refs) {
         *(int*)codecvt = 0;
         *(uint*)((byte*)codecvt + 4) = _Refs;
         *(long*)((byte*)codecvt + 8) = 0L;

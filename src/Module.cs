@@ -395,7 +395,7 @@ internal partial class Module {
     }
 
     public static unsafe void ComModuleTerm(ATL.CComModule* module) {
-        oh((ATL.CAtlModuleT*)module);
+        AtlModuleTerm((ATL.CAtlModuleT*)module);
     }
 
     /// <summary>
@@ -409,7 +409,7 @@ internal partial class Module {
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
         // Copies the whole of _Right; uint.MaxValue as the count means "to the end".
-        lo(str, _Right, 0u, uint.MaxValue);
+        StringAssign(str, _Right, 0u, uint.MaxValue);
         return str;
     }
 
@@ -427,7 +427,7 @@ internal partial class Module {
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
         uint length = strlen(_Ptr);
-        lo(str, _Ptr, length);
+        StringAssign(str, _Ptr, length);
         return str;
     }
 
@@ -436,7 +436,7 @@ internal partial class Module {
         *(int*)((byte*)str + 24) = 15;
         *(int*)((byte*)str + 20) = 0;
         *(sbyte*)((byte*)str + 4) = 0;
-        lo(str, _Count, _Ch);
+        StringAssign(str, _Count, _Ch);
         return str;
     }
 
@@ -460,9 +460,9 @@ internal partial class Module {
     public static unsafe int CreateInstance(void* pv, _GUID* riid, void** ppv) {
         int hr;
         if (pv == null) {
-            hr = ly(null, riid, ppv);
+            hr = ObjectCreateInstance(null, riid, ppv);
         } else {
-            hr = lz(pv, riid, ppv);
+            hr = RefObjectCreateInstance(pv, riid, ppv);
         }
         return hr;
     }
@@ -539,7 +539,7 @@ internal partial class Module {
         *(int*)((byte*)obj + 268) = *(int*)((byte*)obj + 268) - 1;
         uint count = (uint)*(int*)((byte*)obj + 268);
         if (count == 0u && obj != null) {
-            mg(obj);
+            ObjectDestroy(obj);
             delete((void*)obj);
         }
         return count;
@@ -557,7 +557,7 @@ internal partial class Module {
         *(int*)((byte*)obj + 4) = *(int*)((byte*)obj + 4) - 1;
         uint count = (uint)*(int*)((byte*)obj + 4);
         if (count == 0u && obj != null) {
-            ml(obj);
+            RefObjectDestroy(obj);
             delete((void*)obj);
         }
         return count;
@@ -738,11 +738,11 @@ internal partial class Module {
     }
 
     public static unsafe int UpdateRegistryFromResourceS(ATL.CComModule* module, sbyte* lpszRes, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
-        return os((ATL.CAtlModule*)module, lpszRes, bRegister, pMapEntries);
+        return UpdateRegistryFromResource((ATL.CAtlModule*)module, lpszRes, bRegister, pMapEntries);
     }
 
     public static unsafe int UpdateRegistryFromResourceS(ATL.CComModule* module, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries) {
-        return os((ATL.CAtlModule*)module, nResID, bRegister, pMapEntries);
+        return UpdateRegistryFromResource((ATL.CAtlModule*)module, nResID, bRegister, pMapEntries);
     }
 
     /// <summary>
@@ -762,7 +762,7 @@ internal partial class Module {
     }
 
     public static unsafe int RegObjectClearReplacements(ATL.CRegObject* registrar) {
-        return ox((ATL.CExpansionVector*)((byte*)registrar + 4));
+        return ExpansionVectorClear((ATL.CExpansionVector*)((byte*)registrar + 4));
     }
 
     /// <summary>
@@ -821,7 +821,7 @@ internal partial class Module {
         *(int*)((byte*)map + 8) = *(int*)((byte*)map + 8) + 1;
         int count = *(int*)((byte*)map + 8);
         // Stores the new pair in the last slot, at index count-1.
-        pf(map, count - 1, key, val);
+        MapSetAtIndex(map, count - 1, key, val);
         return 1;
     }
 
@@ -847,7 +847,7 @@ internal partial class Module {
 
     /// <summary>
     /// Requests of up to 1024 use the inline storage, and only larger requests go to the heap. A
-    /// failed heap allocation raises E_OUTOFMEMORY through qs instead of returning null.
+    /// failed heap allocation raises E_OUTOFMEMORY through AtlThrow instead of returning null.
     /// </summary>
     public static unsafe sbyte* TempBufferAllocate(ATL.CTempBuffer* buffer, uint nElements) {
         if (nElements > 1024u) {
@@ -861,7 +861,7 @@ internal partial class Module {
     public static unsafe void TempBufferAllocateHeap(ATL.CTempBuffer* buffer, uint nBytes) {
         sbyte* memory = (sbyte*)malloc(nBytes);
         if (memory == null) {
-            qs(-2147024882);
+            AtlThrow(-2147024882);
         }
         *(sbyte**)buffer = memory;
     }
@@ -895,7 +895,7 @@ internal partial class Module {
     public static unsafe void TempCharBufferAllocateHeap(ATL.CTempCharBuffer* buffer, uint nBytes) {
         sbyte* memory = (sbyte*)malloc(nBytes);
         if (memory == null) {
-            qs(-2147024882);
+            AtlThrow(-2147024882);
         }
         *(sbyte**)buffer = memory;
     }
@@ -941,7 +941,7 @@ internal partial class Module {
     public static unsafe void TempByteBufferAllocateHeap(ATL.CTempByteBuffer* buffer, uint nBytes) {
         byte* memory = (byte*)malloc(nBytes);
         if (memory == null) {
-            qs(-2147024882);
+            AtlThrow(-2147024882);
         }
         *(byte**)buffer = memory;
     }
@@ -1079,7 +1079,7 @@ internal partial class Module {
             std.ctype* facet;
             try {
                 if (memory != null) {
-                    facet = sa((std.ctype*)memory, 0, false, 0u);
+                    facet = CtypeConstruct((std.ctype*)memory, 0, false, 0u);
                 } else {
                     facet = null;
                 }
@@ -1137,10 +1137,10 @@ internal partial class Module {
     /// End-of-file is not checked, so the value is only valid when four bytes remain.
     /// </summary>
     public static unsafe uint ReadUInt32(CIconExtractor* extractor, std.basic_ifstream* ifs) {
-        uint byte0 = (uint)te((std.basic_istream*)ifs);
-        uint byte1 = (uint)te((std.basic_istream*)ifs);
-        uint byte2 = (uint)te((std.basic_istream*)ifs);
-        return (((uint)(te((std.basic_istream*)ifs) * 256) + byte2) * 256u + byte1) * 256u + byte0;
+        uint byte0 = (uint)IstreamGet((std.basic_istream*)ifs);
+        uint byte1 = (uint)IstreamGet((std.basic_istream*)ifs);
+        uint byte2 = (uint)IstreamGet((std.basic_istream*)ifs);
+        return (((uint)(IstreamGet((std.basic_istream*)ifs) * 256) + byte2) * 256u + byte1) * 256u + byte0;
     }
 
     /// <summary>
@@ -1182,15 +1182,15 @@ internal partial class Module {
 
     public static unsafe void FileStreamDestroyBase(std.basic_ifstream* stream) {
         std.basic_ifstream* stateBase = (std.basic_ifstream*)((byte*)stream + 104);
-        ua(stateBase);
-        tb((std.basic_ios*)stateBase);
+        FileStreamDestroy(stateBase);
+        IosDestroy((std.basic_ios*)stateBase);
     }
 
     public static unsafe std.basic_string* StringSubstr(std.basic_string* str, std.basic_string* result, uint _Off, uint _Count) {
         *(int*)((byte*)result + 24) = 15;
         *(int*)((byte*)result + 20) = 0;
         *(sbyte*)((byte*)result + 4) = 0;
-        lo(result, str, _Off, _Count);
+        StringAssign(result, str, _Off, _Count);
         return result;
     }
 
@@ -1213,10 +1213,10 @@ internal partial class Module {
 
     public static unsafe int StreambufUflow(std.basic_streambuf* streambuf) {
         int ch;
-        if (-1 == uz(streambuf)) {
+        if (-1 == StreambufSgetc(streambuf)) {
             ch = -1;
         } else {
-            ch = tk(streambuf);
+            ch = StreambufGninc(streambuf);
         }
         return ch;
     }
@@ -1243,14 +1243,14 @@ internal partial class Module {
     public static unsafe std.fpos* StreambufSeekoff(std.basic_streambuf* streambuf, std.fpos* result, int offset, int way, int mode) {
         *(int*)result = _BADOFF;
         *(long*)((byte*)result + 8) = _Fpz;
-        *(int*)((byte*)result + 16) = ja;
+        *(int*)((byte*)result + 16) = _Stz;
         return result;
     }
 
     public static unsafe std.fpos* StreambufSeekpos(std.basic_streambuf* streambuf, std.fpos* result, std.fpos position, int mode) {
         *(int*)result = _BADOFF;
         *(long*)((byte*)result + 8) = _Fpz;
-        *(int*)((byte*)result + 16) = ja;
+        *(int*)((byte*)result + 16) = _Stz;
         return result;
     }
 
@@ -1286,12 +1286,12 @@ internal partial class Module {
     }
 
     public static unsafe void FilebufImbue(std.basic_filebuf* filebuf, std.locale* _Loc) {
-        vg(filebuf, wg(_Loc));
+        FilebufInitcvt(filebuf, UseCodecvtFacet(_Loc));
     }
 
-    public static unsafe std.basic_string* lo(std.basic_string* str, sbyte* _Ptr) {
+    public static unsafe std.basic_string* StringAssign(std.basic_string* str, sbyte* _Ptr) {
         uint length = strlen(_Ptr);
-        return lo(str, _Ptr, length);
+        return StringAssign(str, _Ptr, length);
     }
 
     public static unsafe std._String_iterator* StringBegin(std.basic_string* str, std._String_iterator* iterator) {
@@ -1310,13 +1310,13 @@ internal partial class Module {
     /// succeeded. Otherwise the call returns null and leaves the buffer as it was.
     /// </summary>
     public static unsafe std.basic_filebuf* FilebufClose(std.basic_filebuf* filebuf) {
-        if (*(int*)((byte*)filebuf + 92) != 0 && vf(filebuf) && fclose(*(_iobuf**)((byte*)filebuf + 92)) == 0) {
+        if (*(int*)((byte*)filebuf + 92) != 0 && FilebufEndwrite(filebuf) && fclose(*(_iobuf**)((byte*)filebuf + 92)) == 0) {
             *(sbyte*)((byte*)filebuf + 84) = 0;
             *(sbyte*)((byte*)filebuf + 76) = 0;
-            vr((std.basic_streambuf*)filebuf);
+            StreambufInit((std.basic_streambuf*)filebuf);
             *(int*)((byte*)filebuf + 92) = 0;
-            *(int*)((byte*)filebuf + 80) = it;
-            *(int*)((byte*)filebuf + 64) = it;
+            *(int*)((byte*)filebuf + 80) = _Stinit;
+            *(int*)((byte*)filebuf + 64) = _Stinit;
             *(int*)((byte*)filebuf + 60) = 0;
             return filebuf;
         }
@@ -1347,7 +1347,7 @@ internal partial class Module {
     public static unsafe void FilebufInit(std.basic_filebuf* filebuf, _iobuf* _File, int _Which) {
         *(bool*)((byte*)filebuf + 84) = _Which == 1;
         *(sbyte*)((byte*)filebuf + 76) = 0;
-        vr((std.basic_streambuf*)filebuf);
+        StreambufInit((std.basic_streambuf*)filebuf);
         if (_File != null) {
             sbyte** bufferBase = (sbyte**)((byte*)_File + 8);
             *(sbyte***)((byte*)filebuf + 16) = bufferBase;
@@ -1359,8 +1359,8 @@ internal partial class Module {
             *(int**)((byte*)filebuf + 52) = count;
         }
         *(_iobuf**)((byte*)filebuf + 92) = _File;
-        *(int*)((byte*)filebuf + 80) = it;
-        *(int*)((byte*)filebuf + 64) = it;
+        *(int*)((byte*)filebuf + 80) = _Stinit;
+        *(int*)((byte*)filebuf + 64) = _Stinit;
         *(int*)((byte*)filebuf + 60) = 0;
     }
 
@@ -1388,7 +1388,7 @@ internal partial class Module {
             std.codecvt* facet;
             try {
                 if (memory != null) {
-                    facet = wl((std.codecvt*)memory, 0u);
+                    facet = CodecvtConstruct((std.codecvt*)memory, 0u);
                 } else {
                     facet = null;
                 }

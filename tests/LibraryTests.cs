@@ -22,8 +22,8 @@ public unsafe class LibraryTests {
         Assert.True(*(int*)(copy + 24) >= 20);
 
         // A count past the end is clipped; assigning from the string itself copies before freeing.
-        Module.lo((std.basic_string*)copy, Ansi("0123456789abcdefghij"));
-        Module.lo((std.basic_string*)copy, (std.basic_string*)copy, 2u, uint.MaxValue);
+        Module.StringAssign((std.basic_string*)copy, Ansi("0123456789abcdefghij"));
+        Module.StringAssign((std.basic_string*)copy, (std.basic_string*)copy, 2u, uint.MaxValue);
         Assert.Equal("23456789abcdefghij", Text((std.basic_string*)copy));
         Module.StringSubstr((std.basic_string*)copy, (std.basic_string*)large, 16u, 5u);
         Assert.Equal("ij", Text((std.basic_string*)large));
@@ -77,7 +77,7 @@ public unsafe class LibraryTests {
         // A table of the caller's replaces the one from _Getctype, with its delete flag.
         byte* own = stackalloc byte[24];
         short* table = stackalloc short[256];
-        Module.sa((std.ctype*)own, (int)table, true, 1u);
+        Module.CtypeConstruct((std.ctype*)own, (int)table, true, 1u);
         Assert.Equal((IntPtr)table, *(IntPtr*)(own + 16));
         Assert.Equal(-1, *(int*)(own + 20));
         Assert.Equal(1, *(int*)(own + 4));
@@ -109,8 +109,8 @@ public unsafe class LibraryTests {
         byte* stream = OpenStream(1, 2, 3, 4, 5);
         std.basic_filebuf* filebuf = (std.basic_filebuf*)(stream + 8);
         Assert.Equal(0x04030201u, Module.ReadUInt32(null, (std.basic_ifstream*)stream));
-        Assert.Equal(5, Module.te((std.basic_istream*)stream));
-        Assert.Equal(-1, Module.te((std.basic_istream*)stream));
+        Assert.Equal(5, Module.IstreamGet((std.basic_istream*)stream));
+        Assert.Equal(-1, Module.IstreamGet((std.basic_istream*)stream));
         Assert.Equal(3, *(int*)(stream + 104 + 4));
 
         Module.FileStreamDestroyBase((std.basic_ifstream*)stream);
@@ -127,7 +127,7 @@ public unsafe class LibraryTests {
         Assert.Equal(0x00010000u, Module.ReadUInt32(null, (std.basic_ifstream*)stream));
         Assert.True(Module.FilebufSetbuf(filebuf, Ansi("x"), 0) == null);
         Assert.True(Module.FilebufSetbuf(filebuf, null, 512) == filebuf);
-        Assert.Equal(9, Module.te((std.basic_istream*)stream));
+        Assert.Equal(9, Module.IstreamGet((std.basic_istream*)stream));
 
         std.locale locale = default;
         *(int*)((byte*)filebuf + 60) = 1;
@@ -149,7 +149,7 @@ public unsafe class LibraryTests {
         Assert.Throws<IOException>(() => Module.IosSetState((std.basic_ios*)state, 1, false));
 
         byte* buffer = stackalloc byte[60];
-        Module.vr((std.basic_streambuf*)buffer);
+        Module.StreambufInit((std.basic_streambuf*)buffer);
         Assert.Equal(-1, Module.StreambufUflow((std.basic_streambuf*)buffer));
         sbyte* text = Ansi("hi");
         *(sbyte**)(buffer + 24) = text;

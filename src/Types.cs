@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 // The native types that Module works on, as empty structs of their x86 sizes: Module reads and
-// writes them at raw offsets (the layouts are described in GAPS.md of the project's shared notes).
+// writes them at raw offsets.
 
 [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct _GUID { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct _FILETIME { }

@@ -8,7 +8,7 @@ internal partial class Module {
     /// <summary>
     /// The one module object of the process, made as the server is loaded.
     /// </summary>
-    public static readonly unsafe ATL.CAtlModuleT* _Module = (ATL.CAtlModuleT*)ModuleConstruct((ATL.CAtlModule*)@new(40u));
+    public static readonly unsafe ATL.CAtlModule* _Module = ModuleConstruct((ATL.CAtlModule*)@new(40u));
 
     /// <summary>
     /// What the icon extractor answers to QueryInterface; the aggregated object answers only the
@@ -49,7 +49,7 @@ internal partial class Module {
         }
         if (!AnswersInterface(riid, ExtractorInterfaces.Length)) {
             ObjectDestroy(obj);
-            delete((void*)obj);
+            delete(obj);
             return -2147467262;
         }
         ObjectAddRef(obj);
@@ -71,7 +71,7 @@ internal partial class Module {
         *(void**)((byte*)obj + 8 + 268) = pv;
         if (!AnswersInterface(riid, 1)) {
             RefObjectDestroy(obj);
-            delete((void*)obj);
+            delete(obj);
             return -2147467262;
         }
         RefObjectAddRef(obj);
@@ -89,7 +89,7 @@ internal partial class Module {
             for (uint i = 0u; i < size; i++) {
                 obj[i] = 0;
             }
-            ModuleLock((ATL.CAtlModule*)_Module);
+            ModuleLock(_Module);
         }
         return obj;
     }
@@ -108,11 +108,11 @@ internal partial class Module {
     /// The extractor holds nothing outside its own block, so its teardown only unlocks the module.
     /// </summary>
     public static unsafe void ObjectDestroy(ATL.CComObject* obj) {
-        ModuleUnlock((ATL.CAtlModule*)_Module);
+        ModuleUnlock(_Module);
     }
 
     public static unsafe void RefObjectDestroy(ATL.CComAggObject* obj) {
-        ModuleUnlock((ATL.CAtlModule*)_Module);
+        ModuleUnlock(_Module);
     }
 
     public static unsafe void AtlModuleTerm(ATL.CAtlModuleT* module) {

@@ -540,7 +540,7 @@ internal partial class Module {
         uint count = (uint)*(int*)((byte*)obj + 268);
         if (count == 0u && obj != null) {
             ObjectDestroy(obj);
-            delete((void*)obj);
+            delete(obj);
         }
         return count;
     }
@@ -558,7 +558,7 @@ internal partial class Module {
         uint count = (uint)*(int*)((byte*)obj + 4);
         if (count == 0u && obj != null) {
             RefObjectDestroy(obj);
-            delete((void*)obj);
+            delete(obj);
         }
         return count;
     }
@@ -1373,7 +1373,7 @@ internal partial class Module {
         while (*(sbyte*)((byte*)node + 21) == 0) {
             TreeErase(tree, *(std._Tree_nod._Node**)((byte*)node + 8));
             node = *(std._Tree_nod._Node**)node;
-            delete((void*)_Rootnode);
+            delete(_Rootnode);
             _Rootnode = node;
         }
     }

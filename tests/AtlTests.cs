@@ -9,7 +9,7 @@ public unsafe class AtlTests {
     private static readonly Guid IPersistFile = new Guid("0000010B-0000-0000-C000-000000000046");
     private static readonly Guid IExtractImage = new Guid("BB2E617C-0920-11D1-9A0B-00C04FC2D6C1");
 
-    private static ATL.CAtlModule* TheModule => (ATL.CAtlModule*)Module._Module;
+    private static ATL.CAtlModule* TheModule => Module._Module;
 
     [Fact]
     public void ALockedSectionKeepsOtherThreadsOutUntilLeft() {
